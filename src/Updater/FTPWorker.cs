@@ -93,6 +93,7 @@ namespace Updater
                 FtpWebResponse response=null;
                 int retries = 0;
                 string error="";
+                bool missing = false;
                 do
                 {
                     //Create the request object
@@ -111,11 +112,17 @@ namespace Updater
                     catch (Exception e)
                     {
                         error = e.ToString();
+                        missing = e.Message.Contains("550");
                         response = null;
                     }
-                } while (response == null && ++retries < 5);
+                } while (response == null && !missing && ++retries < 5);
                 if (response == null)
                 {
+                    //A file the site doesn't have (550) is skipped, as the read step does
+                    if (missing)
+                    {
+                        continue;
+                    }
                     args.Result = "Failed to download file: " + file.ftpName + "\nError:" + error;
                     return;
                 }

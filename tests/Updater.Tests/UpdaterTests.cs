@@ -187,6 +187,34 @@ namespace Updater.Tests
         }
 
         [Fact]
+        public void UpdatesFromTheSiteListingWhenNotesAndFileListAreMissing()
+        {
+            write("site/a.txt", "a from site");
+            write("site/sub/b.txt", "b");
+            write("site/sub/deep/c.txt", "c", new DateTime(2020, 3, 4, 0, 0, 0));
+            write("site/skip.txt", "skip");
+            write("site/kept.txt", "site copy", new DateTime(2021, 1, 1));
+            string local = Path.Combine(myDir, "local");
+            write("local/a.txt", "old a", new DateTime(2020, 1, 1));
+            write("local/kept.txt", "local copy");
+
+            Window window;
+            using (FtpSite site = new FtpSite(Path.Combine(myDir, "site")))
+            {
+                window = runToEnd(local, config(site.Port, "<exclude>skip.txt</exclude>"));
+            }
+
+            Assert.Equal("No information about the update available.", window.Text);
+            Assert.Equal("Update installed!", window.Status);
+            Assert.Equal("a from site", File.ReadAllText(Path.Combine(local, "a.txt")));
+            Assert.Equal("b", File.ReadAllText(Path.Combine(local, "sub/b.txt")));
+            Assert.Equal("c", File.ReadAllText(Path.Combine(local, "sub/deep/c.txt")));
+            Assert.Equal(new DateTime(2020, 3, 4), File.GetLastWriteTime(Path.Combine(local, "sub/deep/c.txt")));
+            Assert.Equal("local copy", File.ReadAllText(Path.Combine(local, "kept.txt")));
+            Assert.False(File.Exists(Path.Combine(local, "skip.txt")));
+        }
+
+        [Fact]
         public void CancelDuringDownloadClosesAndLeavesTheFolderAsItWas()
         {
             DateTime date = new DateTime(2026, 6, 1);
