@@ -48,6 +48,7 @@ namespace Updater
                 {
                     return;
                 }
+                System.IO.Directory.SetCurrentDirectory(ourLocalDir);
                 Application.Run(new TopLevel(true));
             }
             else

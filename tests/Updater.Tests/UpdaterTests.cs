@@ -254,5 +254,27 @@ namespace Updater.Tests
             Assert.Contains("update.txt", window.Text);
             Assert.Equal("Done", window.Button);
         }
+
+        [Fact]
+        public void UploadModeWritesTheFileListOfTheFolderGiven()
+        {
+            DateTime date = new DateTime(2026, 2, 3, 4, 5, 6);
+            write("app/app.txt", "app", date);
+            write("app/sub/lib.txt", "library", date);
+            write("app/secret.txt", "secret");
+            string folder = Path.Combine(myDir, "app");
+
+            Window window = runToEnd(folder, config(1, "<exclude>secret.txt</exclude>"), "upload");
+
+            Assert.Contains("FileList2.xml created!", window.Text);
+            Assert.Equal("Done", window.Button);
+            Assert.False(File.Exists(Path.Combine(myDir, "FileList2.xml")));
+            XmlDocument doc = new XmlDocument();
+            doc.Load(Path.Combine(folder, "FileList2.xml"));
+            Assert.Equal(new[] { "app.txt 3 " + date.Ticks, "lib.txt 7 " + date.Ticks },
+                doc.SelectNodes("//File").Cast<XmlElement>().Select(f => f.InnerText + " " + f.GetAttribute("Size") + " " + f.GetAttribute("Date")));
+            Assert.Equal("sub", doc.SelectSingleNode("/FileList/Directory").FirstChild.InnerText);
+            Assert.NotNull(doc.SelectSingleNode("/FileList/Directory/File[.='lib.txt']"));
+        }
     }
 }
