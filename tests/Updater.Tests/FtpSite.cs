@@ -12,13 +12,11 @@ namespace Updater.Tests
     /// </summary>
     sealed class FtpSite : IDisposable
     {
-        public readonly string Root;
         public readonly int Port;
         private readonly Process myServer;
 
         public FtpSite(string root, int maxRate = 0)
         {
-            Root = root;
             Port = FreePort();
             string empty = Directory.CreateDirectory(root + ".empty").FullName;
             string config = root + ".vsftpd.conf";

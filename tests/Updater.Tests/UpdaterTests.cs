@@ -94,7 +94,6 @@ namespace Updater.Tests
                 done.Set();
             });
             done.WaitOne();
-            Directory.SetCurrentDirectory(ourStartDir);
             Assert.Null(failure);
         }
 
