@@ -54,13 +54,14 @@ namespace BackupManager
 
         protected override void OnPaint( PaintEventArgs e )
         {
-            Graphics gr = CreateGraphics();
+            Graphics gr = e.Graphics;
             gr.DrawImage( myBitmap, e.ClipRectangle, e.ClipRectangle, GraphicsUnit.Pixel );
         }
 
         private void onResize( object sender, EventArgs e )
         {
-            myBitmap = new Bitmap( Width, Height );
+            myBitmap.Dispose();
+            myBitmap = new Bitmap( Math.Max( Width, 1 ), Math.Max( Height, 1 ) );
             draw();
         }
 
@@ -69,6 +70,7 @@ namespace BackupManager
             Graphics gr = Graphics.FromImage( myBitmap );
             gr.Clear( Color.White );
             gr.FillRectangle( Brushes.Blue, 0, 0, myBitmap.Width * myPercent / 100, myBitmap.Height );
+            gr.Dispose();
             Refresh();
         }
     }

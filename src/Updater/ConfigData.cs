@@ -50,7 +50,7 @@ namespace Updater
             FileStream stream;
             try
             {
-                stream=File.Open(xmlFilename, FileMode.Open);
+                stream=File.Open(xmlFilename, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
             }
             catch (Exception e)
             {

@@ -144,6 +144,7 @@ namespace Updater
                         if (CancellationPending)
                         {
                             localFile.Close();
+                            response.Close();
                             args.Cancel = true;
                             //Delete the local file since it's corrupt
                             try
@@ -168,6 +169,7 @@ namespace Updater
                     //Close the local file
                     localFile.Close();
                     responseStream.Close();
+                    response.Close();
 
                     //Set the correct timestamp on the new file
                     DateTime date = file.dateTime;
@@ -372,7 +374,7 @@ namespace Updater
         {
             XmlDocument doc = new XmlDocument();
             doc.Load("FileList.xml");
-            args.Result = buildFileListFromXML("", doc.FirstChild as XmlElement);
+            args.Result = buildFileListFromXML("", doc.DocumentElement);
             if (CancellationPending)
             {
                 args.Cancel = true;
@@ -427,7 +429,7 @@ namespace Updater
                     //If the file doesn't exist or it is older than the listed datetime, add it
                     if (!local.Exists || localTime.CompareTo(datetime)<0)
                     {
-                        myFiles.Add(new FileData(Program.ourConfigData.SiteDir + curDir + filename, curDir+filename,size,datetime));
+                        myFiles.Add(new FileData(Program.ourConfigData.SiteDir + "/" + curDir + filename, curDir+filename,size,datetime));
                     }
                 }
                 else if (node.Name == "Directory")

@@ -27,7 +27,7 @@ namespace Updater
             }
             else if (args.Length >=2)
             {
-                ourLocalDir = args[0];
+                ourLocalDir = System.IO.Path.GetFullPath(args[0]);
                 ourConfigFile = args[1];
             }
             else

@@ -167,7 +167,11 @@ namespace Updater
                     }
                     try
                     {
-                        fi.Delete();
+                        // the old file goes only when its new copy is there to take its place
+                        if( File.Exists( "update_temp/" + fd.localName ) )
+                        {
+                            fi.Delete();
+                        }
                     }
                     catch( Exception )
                     {
@@ -178,9 +182,12 @@ namespace Updater
                     {
                         File.Move( "update_temp/" + fd.localName, fi.FullName );
                     }
-                    catch( Exception )
+                    catch( Exception ex )
                     {
-                        // move to long local name won't work
+                        myStatus.Text = "Error";
+                        addMessage( "Failed to install file: " + fd.localName + "\nError:" + ex.Message );
+                        myDoneBtn.Text = "Done";
+                        return;
                     }
                 }
                 myStatus.Text = "Update installed!";

@@ -67,15 +67,15 @@ namespace Updater.Tests
                 System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 100 };
                 timer.Tick += (s, e) =>
                 {
-                    Form form = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f is TopLevel);
-                    if (form == null)
-                    {
-                        return;
-                    }
                     if (DateTime.Now > deadline)
                     {
                         failure = new TimeoutException("the window did not close");
-                        form.Close();
+                        Application.OpenForms.Cast<Form>().ToList().ForEach(f => f.Close());
+                        return;
+                    }
+                    Form form = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f is TopLevel);
+                    if (form == null)
+                    {
                         return;
                     }
                     onTick(form);
@@ -153,7 +153,7 @@ namespace Updater.Tests
             write("site/files/skip.txt", "skip");
             write("site/files/newer.txt", "site");
             write("site/x", "outside");
-            write("site/FileList2.xml", "<FileList>" + fileEntry("changed.txt", "new", newDate) + fileEntry("skip.txt", "skip", newDate) +
+            write("site/FileList2.xml", "<?xml version=\"1.0\" encoding=\"utf-8\"?><FileList>" + fileEntry("changed.txt", "new", newDate) + fileEntry("skip.txt", "skip", newDate) +
                 fileEntry("newer.txt", "site", oldDate) + fileEntry("../x", "outside", newDate) +
                 "<Directory Date=\"0\">sub" + fileEntry("inner.txt", "inner", newDate) + "</Directory></FileList>");
             string local = Path.Combine(myDir, "local");
@@ -165,7 +165,7 @@ namespace Updater.Tests
             Window window;
             using (FtpSite site = new FtpSite(Path.Combine(myDir, "site")))
             {
-                window = runToEnd(local, config(site.Port, "<siteDir>files/</siteDir><localExec>start.sh</localExec><exclude>skip.txt</exclude>"));
+                window = runToEnd(local, config(site.Port, "<siteDir>files</siteDir><localExec>start.sh</localExec><exclude>skip.txt</exclude>"));
             }
 
             Assert.Contains("Version 2: faster start", window.Text);
@@ -200,7 +200,8 @@ namespace Updater.Tests
             Window window;
             using (FtpSite site = new FtpSite(Path.Combine(myDir, "site")))
             {
-                window = runToEnd(local, config(site.Port, "<exclude>skip.txt</exclude>"));
+                //the folder given relative to the current directory
+                window = runToEnd("local", config(site.Port, "<exclude>skip.txt</exclude>"));
             }
 
             Assert.Equal("No information about the update available.", window.Text);
@@ -233,6 +234,8 @@ namespace Updater.Tests
                     if (!pressed && find(form, "myStatus").Text.StartsWith("Downloading new Files ("))
                     {
                         pressed = true;
+                        //the width that a window shrunk to nothing gives the progress bar
+                        find(form, "myProgressBar").Width = 0;
                         ((Button)find(form, "myDoneBtn")).PerformClick();
                     }
                 }, local, configFile);
@@ -242,6 +245,23 @@ namespace Updater.Tests
             Assert.False(File.Exists(Path.Combine(local, "update_temp/big.bin")));
             Assert.Equal(new[] { "keep.txt" }, Directory.GetFiles(local).Select(Path.GetFileName));
             Assert.Equal("keep", File.ReadAllText(Path.Combine(local, "keep.txt")));
+        }
+
+        [Fact]
+        public void AListedFileTheSiteLacksShowsTheErrorAndKeepsTheOldCopy()
+        {
+            write("site/FileList2.xml", "<FileList>" + fileEntry("gone.txt", "new", new DateTime(2026, 6, 1)) + "</FileList>");
+            string old = write("local/gone.txt", "old", new DateTime(2020, 1, 1));
+
+            Window window;
+            using (FtpSite site = new FtpSite(Path.Combine(myDir, "site")))
+            {
+                window = runToEnd(Path.Combine(myDir, "local"), config(site.Port));
+            }
+
+            Assert.Equal("Error", window.Status);
+            Assert.Contains("Failed to install file: gone.txt", window.Text);
+            Assert.Equal("old", File.ReadAllText(old));
         }
 
         [Fact]
@@ -263,7 +283,13 @@ namespace Updater.Tests
             write("app/secret.txt", "secret");
             string folder = Path.Combine(myDir, "app");
 
-            Window window = runToEnd(folder, config(1, "<exclude>secret.txt</exclude>"), "upload");
+            string configFile = config(1, "<exclude>secret.txt</exclude>");
+            Window window;
+            //another program reading the config file doesn't keep it from loading
+            using (File.Open(configFile, FileMode.Open, FileAccess.Read, FileShare.Read))
+            {
+                window = runToEnd(folder, configFile, "upload");
+            }
 
             Assert.Contains("FileList2.xml created!", window.Text);
             Assert.Equal("Done", window.Button);
