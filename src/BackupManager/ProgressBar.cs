@@ -54,8 +54,7 @@ namespace BackupManager
 
         protected override void OnPaint( PaintEventArgs e )
         {
-            Graphics gr = e.Graphics;
-            gr.DrawImage( myBitmap, e.ClipRectangle, e.ClipRectangle, GraphicsUnit.Pixel );
+            e.Graphics.DrawImage( myBitmap, e.ClipRectangle, e.ClipRectangle, GraphicsUnit.Pixel );
         }
 
         private void onResize( object sender, EventArgs e )

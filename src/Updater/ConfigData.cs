@@ -52,7 +52,7 @@ namespace Updater
             {
                 stream=File.Open(xmlFilename, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 MessageBox.Show("Couldn't load the config file: " + xmlFilename, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return false;
@@ -62,7 +62,7 @@ namespace Updater
             {
                 doc.Load(stream);
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 MessageBox.Show("Couldn't parse the config file: " + xmlFilename, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 stream.Close();
@@ -129,7 +129,7 @@ namespace Updater
                     myExcludeFiles.Add(exclude.InnerText);
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 MessageBox.Show("Invalid or missing values in config.xml file.", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return false;

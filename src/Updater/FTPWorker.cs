@@ -172,8 +172,7 @@ namespace Updater
                     response.Close();
 
                     //Set the correct timestamp on the new file
-                    DateTime date = file.dateTime;
-                    File.SetLastWriteTime(file.localName, date);
+                    File.SetLastWriteTime(file.localName, file.dateTime);
                 }
                 catch (Exception e)
                 {
