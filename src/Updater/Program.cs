@@ -19,7 +19,7 @@ namespace Updater
         [STAThread]
         static void Main(string[] args)
         {
-            bool mbUpdateServer = false;
+            bool upload = false;
             if (args.Length == 1)
             {
                 ourLocalDir = System.IO.Directory.GetCurrentDirectory();
@@ -37,12 +37,12 @@ namespace Updater
             }
             if (args.Length == 3 && args[2] == "upload")
             {
-                mbUpdateServer = true;
+                upload = true;
             }
 
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            if (mbUpdateServer)
+            if (upload)
             {
                 if (!ourConfigData.initData(ourConfigFile))
                 {
